@@ -75,10 +75,10 @@ internal static class Program
 
     private static void Run()
     {
-        SetupDataDir();
         // Removes profile folders left behind by earlier runs; folders still in use fail to delete
-        // and are skipped.
+        // and are skipped. Done before SetupDataDir, whose read-only temp folder shares the prefix.
         CleanupStaleProfiles();
+        SetupDataDir();
 
         Token = Guid.NewGuid().ToString("N");
 
