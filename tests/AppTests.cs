@@ -56,7 +56,7 @@ public class AppTests
             Assert.Equal(new[] { "p1", "p2" },
                 all.GetProperty("projects").EnumerateArray().Select(p => p.GetProperty("id").GetString()).OrderBy(s => s));
             Assert.Equal("{}", all.GetProperty("prefs").GetRawText());
-            Assert.Equal(Path.Combine(app.ExeDir, "CabinetMaker Data"), all.GetProperty("dataDir").GetString());
+            Assert.Equal(app.Data(), all.GetProperty("dataDir").GetString());
             Assert.False(all.GetProperty("readOnly").GetBoolean());
 
             Assert.Equal(200, app.Send("DELETE", "/api/project/p1").Status);
@@ -116,7 +116,7 @@ public class AppTests
     {
         using (var app = new App())
         {
-            File.WriteAllText(Path.Combine(app.ExeDir, "CabinetMaker Data"), "");
+            File.WriteAllText(app.Data(), "");
             app.Start();
             App.Answer("^Cabinet Maker$", "Return");
             app.WaitForBrowser();
@@ -130,7 +130,7 @@ public class AppTests
         }
         using (var app = new App())
         {
-            File.WriteAllText(Path.Combine(app.ExeDir, "CabinetMaker Data"), "");
+            File.WriteAllText(app.Data(), "");
             app.Start();
             App.Answer("^Cabinet Maker$", "Tab", "Return");
             Assert.True(app.Process.WaitForExit(20000));
