@@ -84,6 +84,8 @@ internal sealed class App : IDisposable
         using (var client = new TcpClient("127.0.0.1", Port))
         using (var ns = client.GetStream())
         {
+            // A dialog left unanswered fails the test instead of hanging it.
+            client.ReceiveTimeout = 30000;
             var request = Encoding.ASCII.GetBytes(head);
             var reply = new MemoryStream();
             // A request the server drops may fail to write, or end with the connection reset.
@@ -101,11 +103,16 @@ internal sealed class App : IDisposable
         }
     }
 
-    // Finds a window of the program by its title and presses keys in it.
+    // Waits for a window of the program by its title and presses keys in it. A key sent while
+    // the dialog is still opening can be lost, so the keys go again while the window stays.
     public static void Answer(string title, params string[] keys)
     {
-        var psi = new ProcessStartInfo("xdotool", "search --sync --name \"" + title + "\" sleep 1 windowfocus key "
-            + string.Join(" ", keys)) { UseShellExecute = false };
+        var psi = new ProcessStartInfo("sh") { UseShellExecute = false };
+        psi.ArgumentList.Add("-c");
+        psi.ArgumentList.Add("xdotool search --sync --onlyvisible --name \"$0\" >/dev/null; "
+            + "while sleep 1; xdotool search --onlyvisible --name \"$0\" windowfocus key \"$@\"; do :; done");
+        psi.ArgumentList.Add(title);
+        foreach (string key in keys) psi.ArgumentList.Add(key);
         using (var p = Process.Start(psi))
         {
             if (!p.WaitForExit(30000)) p.Kill();
