@@ -633,10 +633,10 @@ internal static class Program
         if (ProfileDir == null) return found;
         try
         {
-            using (var edges = new ManagementObjectSearcher(
+            using (var searcher = new ManagementObjectSearcher(
                 "SELECT ProcessId, CommandLine FROM Win32_Process WHERE Name='msedge.exe' OR Name='chrome.exe'"))
             {
-                foreach (ManagementObject mo in edges.Get())
+                foreach (ManagementObject mo in searcher.Get())
                 {
                     string cmd = mo["CommandLine"] as string;
                     if (cmd == null) continue;
