@@ -160,7 +160,7 @@ internal static class Program
                 throw new OperationCanceledException();
             ReadOnlyMode = true;
             TempDataDir = Path.Combine(Path.GetTempPath(),
-                "CabinetMaker_nosave_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+                TempPrefix + "nosave_" + Guid.NewGuid().ToString("N").Substring(0, 8));
             DataDir = TempDataDir;
         }
 
