@@ -119,8 +119,6 @@ internal static class Program
             });
             var psi = new ProcessStartInfo(browser, args);
             psi.UseShellExecute = false;
-            // The launched process may exit right away after handing off to a running browser, so
-            // it is waited on only before the profile check.
             var proc = Process.Start(psi);
             // Browsers hand the window off to an existing process and exit, so we cannot rely
             // on waiting for that process. We stay up around every process launched from this
